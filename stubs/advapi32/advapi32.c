@@ -56,8 +56,8 @@ void *OpenService(handle *manager, const char *name, int desired_access)
 int ChangeServiceConfig2(handle *service, int level, service_description *info)
 {
     char lines[8192] = "", line[4096];
-    FILE *f = fopen(service->path, "r");
-    if (level != 1 || !f)
+    FILE *f;
+    if (level != 1 || !(f = fopen(service->path, "r")))
         return 0;
     while (fgets(line, sizeof line, f))
         if (strncmp(line, "Description=", 12) != 0)
