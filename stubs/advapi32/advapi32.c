@@ -27,11 +27,7 @@ void *CreateService(handle *manager, const char *name, const char *display_name,
                     void *tag_id, const char *dependencies, const char *account, const char *password)
 {
     handle *service = open_handle(manager->path, name);
-    if (access(service->path, F_OK) == 0) {
-        free(service);
-        return NULL;
-    }
-    FILE *f = fopen(service->path, "w");
+    FILE *f = fopen(service->path, "wx"); /* fails when the service exists */
     if (!f) {
         free(service);
         return NULL;
