@@ -105,7 +105,7 @@ namespace Renveren {
         #endregion
 
         #region API Constants
-        const int SERVICE_ALL_ACCESS = 983551;
+        const int SERVICE_ALL_ACCESS = 0xF01FF;
         const int SC_MANAGER_CREATE_SERVICE = 0x0002;
         const int SERVICE_TYPE = 0x00000010;
         const int SERVICE_START_MODE = 0x00000002;
